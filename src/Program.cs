@@ -53,7 +53,7 @@ static class Setup { internal static LauncherPackage Current; internal static st
     /// The address built from the hash always comes first. The feed URL is added only when it
     /// differs, which avoids downloading from the same place twice.
     /// </summary>
-    internal static List<Uri> DownloadSources(LauncherPackage package){var sources=new List<Uri>{new Uri("https://downloads.example/beta/files/launchers/"+package.Sha256.ToLowerInvariant()+".zip")};if(package.Url!=null&&package.Url!=sources[0])sources.Add(package.Url);return sources;}
+    internal static List<Uri> DownloadSources(LauncherPackage package){var sources=new List<Uri>{new Uri(LauncherFeed.WebsitePackages+package.Sha256.ToLowerInvariant()+".zip")};if(package.Url!=null&&package.Url!=sources[0])sources.Add(package.Url);return sources;}
     internal static async Task DownloadArchiveAsync(List<Uri> sources,LauncherPackage package,string archive,Func<HttpMessageHandler> handlers,IProgress<Tuple<int,string>> progress,CancellationToken ct)
     {Exception first=null;var attempts=new List<string>();bool allBlocked=true;var elapsed=Stopwatch.StartNew();
         // This throws a null reference if sources is empty, because first stays null.
