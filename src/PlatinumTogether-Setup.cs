@@ -370,8 +370,9 @@ internal static class Uninstall
 
         if (Directory.Exists(home))
         {
-            // moved is true when the game lives outside the data home. In that case any Game
-            // folders left under home are not this install's current game and are left alone.
+            // moved is true when the game lives anywhere but the data home itself. In that case any
+            // Game folders left directly under home are not this install's current game and are left
+            // alone.
             bool moved = gameRoot != null &&
                 !string.Equals(gameRoot, home, StringComparison.OrdinalIgnoreCase);
             foreach (string entry in Directory.GetFileSystemEntries(home))
@@ -382,6 +383,9 @@ internal static class Uninstall
                 if ((string.Equals(name, "Game", StringComparison.OrdinalIgnoreCase) ||
                         name.StartsWith("Game.", StringComparison.OrdinalIgnoreCase)) &&
                     (moved || result.GameFilesKept))
+                    continue;
+                // A kept game nested deeper under home keeps the folder that leads to it.
+                if (result.GameFilesKept && gameRoot != null && Inside(gameRoot, entry))
                     continue;
                 // The location file is kept alongside a kept game, so the game can still be found
                 // afterwards.

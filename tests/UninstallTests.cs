@@ -85,6 +85,19 @@ public class UninstallTests
     }
 
     [Fact]
+    public void RemoveFilesLeavesAKeptGameNestedUnderTheDataHome()
+    {
+        string home = MadeUpInstall(), root = Path.Combine(home, "Sub"), game = Path.Combine(root, "Game"), empty = Fixtures.Folder();
+        Directory.CreateDirectory(root); Directory.Move(Path.Combine(home, "Game"), game);
+        File.WriteAllText(Path.Combine(home, "game-location.json"), "{\"schema\":1,\"root\":\"" + root.Replace("\\", "\\\\") + "\"}");
+        File.WriteAllText(Path.Combine(game, ".platinum-together-transaction-marker.json"), "{}");
+        UninstallResult result = Uninstall.RemoveFiles(home, empty, empty);
+        Assert.Equal(game, result.KeptFolder);
+        Assert.True(File.Exists(Path.Combine(game, "slot1.sav")));
+        Assert.False(Directory.Exists(Path.Combine(home, "Launcher")));
+    }
+
+    [Fact]
     public void UninstallEntryNamesTheCopiedSetupAndGoesAway()
     {
         string key = @"Software\PlatinumTogetherTests\Uninstall\" + Guid.NewGuid().ToString("N"), folder = Fixtures.Folder();
