@@ -18,7 +18,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 static class Setup { internal static LauncherPackage Current; internal static string CurrentSource;
     const long UsefulResumeBytes=262144;const int MaximumShortResumes=8;
-[STAThread] static int Main(string[] args){if(args.Length==1&&args[0]=="--uninstall")return Uninstall.Start();if(args.Length==1&&args[0]=="--uninstall-from-copy")return Uninstall.RunFromCopy();if(args.Length==4&&args[0]=="--verify"){try{return VerifyAndExtract(LauncherFeed.Read(LauncherFeed.ReadFile(args[1]),"Fk2t6BAJwzedRGpGzvZ8b3qxOtSCpelixkvCwxUvRzQ=",DateTimeOffset.UtcNow),args[2],args[3]);}catch{return 2;}}if(args.Length==5&&args[0]=="--verify-hash"){long bytes;if(!Regex.IsMatch(args[1],"^[0-9A-Fa-f]{64}$")||!long.TryParse(args[2],out bytes)||bytes<1)return 2;try{return VerifyAndExtract(new LauncherPackage("0.0.0",null,args[1],bytes),args[3],args[4]);}catch{return 2;}}Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new SetupForm());return 0;}
+[STAThread] static int Main(string[] args){if(args.Length==1&&args[0]=="--uninstall")return Uninstall.Start();if(args.Length==1&&args[0]==Uninstall.CopyFlag)return Uninstall.RunFromCopy();if(args.Length==4&&args[0]=="--verify"){try{return VerifyAndExtract(LauncherFeed.Read(LauncherFeed.ReadFile(args[1]),LauncherFeed.Key,DateTimeOffset.UtcNow),args[2],args[3]);}catch{return 2;}}if(args.Length==5&&args[0]=="--verify-hash"){long bytes;if(!Regex.IsMatch(args[1],"^[0-9A-Fa-f]{64}$")||!long.TryParse(args[2],out bytes)||bytes<1)return 2;try{return VerifyAndExtract(new LauncherPackage("0.0.0",null,args[1],bytes),args[3],args[4]);}catch{return 2;}}Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new SetupForm());return 0;}
     static int VerifyAndExtract(LauncherPackage package,string zip,string folder){using(var input=File.OpenRead(zip)){Verify(input,package);input.Position=0;Extract(input,folder);}return 0;}
     internal static void Verify(Stream stream,LauncherPackage package){using(var sha=SHA256.Create())if(stream.Length!=package.Bytes||!string.Equals(BitConverter.ToString(sha.ComputeHash(stream)).Replace("-",""),package.Sha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("The launcher download is damaged. Download it again.");}
     internal static async Task<Tuple<LauncherPackage,byte[]>> FindPackageAsync(string besideSetup,string saved,Func<HttpMessageHandler> handlers,string key,DateTimeOffset now,CancellationToken ct)
@@ -38,7 +38,7 @@ static class Setup { internal static LauncherPackage Current; internal static st
         // online refusal, then unreachable servers, then a local refusal, and finally a generic
         // unavailable error.
         Exception failure=forged??onlineRefused;if(failure==null&&unreachable!=null)failure=new LauncherFeedUnavailableException(unreachable);if(failure==null)failure=localRefused;if(failure==null)failure=new LauncherFeedUnavailableException(null);
-        failure.Data["PlatinumTogether.SetupAttempts"]=attempts.ToArray();throw failure;}
+        failure.Data[SetupFailure.AttemptsKey]=attempts.ToArray();throw failure;}
     static Tuple<LauncherPackage,byte[]> ReadSavedFeed(string path,string label,string key,DateTimeOffset now,List<string> attempts,ref LauncherFeedException forged,ref LauncherFeedException refused)
     {try{var bytes=LauncherFeed.ReadFile(path);if(bytes==null)return null;var package=LauncherFeed.Read(bytes,key,now);CurrentSource=label;return Tuple.Create(package,bytes);}
         catch(LauncherFeedException ex){if(ex.Problem==FeedProblem.Signature&&forged==null)forged=ex;if(refused==null)refused=ex;attempts.Add(label+" Refused="+ex.Problem);return null;}
@@ -65,7 +65,7 @@ static class Setup { internal static LauncherPackage Current; internal static st
             if(first==null)first=ex;attempts.Add((source==sources[0]?"website ":"relay ")+SetupFailure.Summary(ex)+DualStackGuard.Note(source));allBlocked&=Blocked(ex);if(File.Exists(archive))File.Delete(archive);}}
         // Only the first error is rethrown, with its original stack, and it carries every attempt.
         // "Every address blocked" needs at least two attempts.
-        first.Data["PlatinumTogether.SetupAttempts"]=attempts.ToArray();first.Data["PlatinumTogether.EveryAddressBlocked"]=allBlocked&&attempts.Count>1;ExceptionDispatchInfo.Capture(first).Throw();}
+        first.Data[SetupFailure.AttemptsKey]=attempts.ToArray();first.Data[SetupFailure.EveryAddressBlockedKey]=allBlocked&&attempts.Count>1;ExceptionDispatchInfo.Capture(first).Throw();}
     static async Task DownloadResumingAsync(Func<HttpMessageHandler> handlers,Uri source,LauncherPackage package,string archive,Stopwatch elapsed,IProgress<Tuple<int,string>> progress,CancellationToken ct)
     {long have=0;int shortResumes=0;using(var handler=handlers())using(var client=new HttpClient(handler,false){Timeout=TimeSpan.FromMinutes(15)})while(true){long before=have;try{await DownloadPieceAsync(client,source,package,archive,have,elapsed,progress,ct);return;}
         catch(Exception ex){if(ct.IsCancellationRequested||!(ex is IOException||ex is HttpRequestException||ex is WebException||ex is System.Threading.Tasks.TaskCanceledException))throw;
@@ -141,7 +141,7 @@ static class Setup { internal static LauncherPackage Current; internal static st
     try{Func<HttpMessageHandler> handlers=()=>new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false};ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
     string savedFeed=Path.Combine(home,"setup-launcher-update.json");
     progress.Report(Tuple.Create(0,"Finding the latest launcher…"));
-    var loaded=await FindPackageAsync(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"launcher-update.json"),savedFeed,handlers,"Fk2t6BAJwzedRGpGzvZ8b3qxOtSCpelixkvCwxUvRzQ=",DateTimeOffset.UtcNow,ct);var launcher=loaded.Item1;var feed=loaded.Item2;Current=launcher;
+    var loaded=await FindPackageAsync(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,LauncherFeed.FileName),savedFeed,handlers,LauncherFeed.Key,DateTimeOffset.UtcNow,ct);var launcher=loaded.Item1;var feed=loaded.Item2;Current=launcher;
         string cached=Path.Combine(home,"package-"+launcher.Sha256+".zip");bool downloaded=false;
             string archive=ChooseLocalArchive(launcher,Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"PlatinumTogether-launcher.zip"),cached);
         if(archive==null)

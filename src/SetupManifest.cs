@@ -52,7 +52,7 @@ internal static class LauncherFeed
     /// </summary>
     internal static readonly Uri[] Addresses = new[]
     {
-        new Uri(RelayRoot + "launcher-update.json"),
+        new Uri(RelayRoot + FileName),
         new Uri("https://game-portal.example/beta/files/launcher-update.json"),
     };
     internal static readonly string[] AddressLabels = new[] { "feed-relay", "feed-website" };
