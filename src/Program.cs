@@ -32,7 +32,7 @@ static class Setup { internal static LauncherPackage Current; internal static st
             {if(ct.IsCancellationRequested)throw;var refusal=ex as LauncherFeedException;if(refusal!=null){if(refusal.Problem==FeedProblem.Signature&&forged==null)forged=refusal;if(onlineRefused==null)onlineRefused=refusal;attempts.Add(LauncherFeed.AddressLabels[i]+" Refused="+refusal.Problem+DualStackGuard.Note(address));continue;}
                 // Only network-style errors are absorbed here. Anything else is treated as
                 // unexpected and rethrown.
-                if(!Blocked(ex)&&!(ex is HttpRequestException)&&!(ex is IOException)&&!(ex is System.Threading.Tasks.TaskCanceledException)&&!(ex is WebException))throw;if(unreachable==null)unreachable=ex;attempts.Add(LauncherFeed.AddressLabels[i]+" "+SetupFailure.Summary(ex)+DualStackGuard.Note(address));continue;}}
+                if(!Blocked(ex)&&!(ex is HttpRequestException)&&!(ex is IOException)&&!(ex is TaskCanceledException)&&!(ex is WebException))throw;if(unreachable==null)unreachable=ex;attempts.Add(LauncherFeed.AddressLabels[i]+" "+SetupFailure.Summary(ex)+DualStackGuard.Note(address));continue;}}
         var savedCopy=ReadSavedFeed(saved,"feed-saved",key,now,attempts,ref forged,ref localRefused);if(savedCopy!=null)return savedCopy;
         // Failures are reported in order of precedence: a forged signature anywhere, then an
         // online refusal, then unreachable servers, then a local refusal, and finally a generic
@@ -59,7 +59,7 @@ static class Setup { internal static LauncherPackage Current; internal static st
         // This throws a null reference if sources is empty, because first stays null.
         foreach(var source in sources){try{if(File.Exists(archive))File.Delete(archive);await DualStackGuard.PrepareAsync(source);await DownloadResumingAsync(handlers,source,package,archive,elapsed,progress,ct);
             using(var check=File.OpenRead(archive))Verify(check,package);return;}
-        catch(Exception ex){if(ct.IsCancellationRequested||!(Blocked(ex)||ex is HttpRequestException||ex is IOException||ex is InvalidDataException||ex is System.Threading.Tasks.TaskCanceledException||ex is WebException))throw;
+        catch(Exception ex){if(ct.IsCancellationRequested||!(Blocked(ex)||ex is HttpRequestException||ex is IOException||ex is InvalidDataException||ex is TaskCanceledException||ex is WebException))throw;
             // The old archive is deleted after each failed source so the next source starts from
             // empty. The blocked flag stays true only while every failure was a network block.
             if(first==null)first=ex;attempts.Add((source==sources[0]?"website ":"relay ")+SetupFailure.Summary(ex)+DualStackGuard.Note(source));allBlocked&=Blocked(ex);if(File.Exists(archive))File.Delete(archive);}}
@@ -68,7 +68,7 @@ static class Setup { internal static LauncherPackage Current; internal static st
         first.Data[SetupFailure.AttemptsKey]=attempts.ToArray();first.Data[SetupFailure.EveryAddressBlockedKey]=allBlocked&&attempts.Count>1;ExceptionDispatchInfo.Capture(first).Throw();}
     static async Task DownloadResumingAsync(Func<HttpMessageHandler> handlers,Uri source,LauncherPackage package,string archive,Stopwatch elapsed,IProgress<Tuple<int,string>> progress,CancellationToken ct)
     {long have=0;int shortResumes=0;using(var handler=handlers())using(var client=new HttpClient(handler,false){Timeout=TimeSpan.FromMinutes(15)})while(true){long before=have;try{await DownloadPieceAsync(client,source,package,archive,have,elapsed,progress,ct);return;}
-        catch(Exception ex){if(ct.IsCancellationRequested||!(ex is IOException||ex is HttpRequestException||ex is WebException||ex is System.Threading.Tasks.TaskCanceledException))throw;
+        catch(Exception ex){if(ct.IsCancellationRequested||!(ex is IOException||ex is HttpRequestException||ex is WebException||ex is TaskCanceledException))throw;
             // A retry is allowed only if the file grew during the last attempt. Growth under 256
             // KB counts as a short resume, and after 8 of those the error is rethrown. This stops
             // a connection that trickles a few bytes each time from looping forever.
@@ -163,7 +163,7 @@ static class Setup { internal static LauncherPackage Current; internal static st
         ct.ThrowIfCancellationRequested();File.Copy(Assembly.GetExecutingAssembly().Location,Path.Combine(partial,"PlatinumTogether-Setup.exe"),false);
         // The previous launcher folder is recorded only when the old shortcut pointed inside home
         // but at a different version folder.
-        var link=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"Platinum Together.lnk");var startMenuShortcut=ShellLink.Open(link);if(File.Exists(link))BackupShortcut(link,home,"start-menu");if(File.Exists(link)&&File.Exists(startMenuShortcut.TargetPath)){var previous=startMenuShortcut.TargetPath;if(previous.StartsWith(home+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)&&!string.Equals(Path.GetDirectoryName(Path.GetFullPath(startMenuShortcut.TargetPath)),target,StringComparison.OrdinalIgnoreCase))File.WriteAllText(Path.Combine(partial,"setup-previous-launcher.txt"),Path.GetDirectoryName(startMenuShortcut.TargetPath));}
+        var link=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"Platinum Together.lnk");var startMenuShortcut=ShellLink.Open(link);if(File.Exists(link))BackupShortcut(link,home,"start-menu");if(File.Exists(link)&&File.Exists(startMenuShortcut.TargetPath)){if(startMenuShortcut.TargetPath.StartsWith(home+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)&&!string.Equals(Path.GetDirectoryName(Path.GetFullPath(startMenuShortcut.TargetPath)),target,StringComparison.OrdinalIgnoreCase))File.WriteAllText(Path.Combine(partial,"setup-previous-launcher.txt"),Path.GetDirectoryName(startMenuShortcut.TargetPath));}
                 ct.ThrowIfCancellationRequested();SwapIn(partial,target);startMenuShortcut.TargetPath=exe;startMenuShortcut.Arguments="";startMenuShortcut.WindowStyle=1;startMenuShortcut.WorkingDirectory=target;startMenuShortcut.Description="Platinum Together";startMenuShortcut.Save();
         var desk=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"Platinum Together.lnk");var desktopShortcut=ShellLink.Open(desk);if(File.Exists(desk))BackupShortcut(desk,home,"desktop");desktopShortcut.TargetPath=exe;desktopShortcut.Arguments="";desktopShortcut.WindowStyle=1;desktopShortcut.WorkingDirectory=target;desktopShortcut.Description="Platinum Together";desktopShortcut.IconLocation=exe+",0";desktopShortcut.Save();
             try{UninstallEntry.Register(target,launcher.Version,@"Software\Microsoft\Windows\CurrentVersion\Uninstall\PlatinumTogether");}catch{}

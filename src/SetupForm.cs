@@ -46,7 +46,7 @@ internal sealed class SetupForm : Form
         install.TabIndex = 0; report.TabIndex = 1; copyReport.TabIndex = 2; AcceptButton = install;
         // Copying can fail when the clipboard is busy; the fallback text depends on whether a
         // report file exists to attach instead.
-        copyReport.LinkClicked += delegate { try { System.Windows.Forms.Clipboard.SetText(reportText); reportStatus.Text = "Report copied. Paste it into your support request."; } catch { reportStatus.Text = reportPath != null ? "Couldn't copy. Open the report and attach it instead." : "Couldn't copy. Take a screenshot of this window for support."; } };
+        copyReport.LinkClicked += delegate { try { Clipboard.SetText(reportText); reportStatus.Text = "Report copied. Paste it into your support request."; } catch { reportStatus.Text = reportPath != null ? "Couldn't copy. Open the report and attach it instead." : "Couldn't copy. Take a screenshot of this window for support."; } };
         report.LinkClicked += delegate { try { if (reportPath != null) Process.Start(new ProcessStartInfo(reportPath) { UseShellExecute = true }); } catch { detail.Text = "The report could not open. Find it in %LOCALAPPDATA%\\PlatinumTogether\\setup-reports."; } };
         Controls.AddRange(new Control[] { title, detail, progress, install, report, copyReport, reportStatus });
         install.Click += async delegate
