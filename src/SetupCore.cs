@@ -3,15 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Security.Authentication;
-using System.Security.Cryptography;
 using System.Text;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.IO.Compression;
 
 /// <summary>
 /// Carries the numeric status of a non-200 response so messages and reports can tell 404, 429 and
